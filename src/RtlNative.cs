@@ -10,7 +10,7 @@ namespace ValveRadioSdr;
 public enum RtlModel { V3, V4, Generic, V3Direct }
 
 // Demodulazione: AM (inviluppo) o FM broadcast (discriminatore).
-public enum Demod { AM, FM }
+public enum Demod { AM, FM, Am = AM, Fm = FM }
 
 public static class RtlNative
 {
