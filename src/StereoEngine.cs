@@ -67,7 +67,7 @@ public sealed class StereoEngine : ISampleProvider, IDisposable
     private const double Fs = 48000.0;
     private static readonly double[] Freqs = { 60, 150, 400, 1000, 2400, 6000, 15000 };
 
-    public volatile int Source;        // 0 = Tuner, 2 = Deck
+    public volatile int Source = 3;    // 3 = Tuner (FM), 2 = Deck
     public volatile bool AmpOn;
     public volatile bool EqUnitOn;
     public volatile bool EqSwitchOn = false;
@@ -147,7 +147,7 @@ public sealed class StereoEngine : ISampleProvider, IDisposable
         bool was = AmpOn;
         // The feed is drained even when the tuner is off, and each mono sample is copied to both
         // channels.
-        if (src == 0) { Sdr.Read(_mono, frames); bool on = TunerOn; for (int i = 0; i < frames; i++) { float v = on ? _mono[i] : 0f; buffer[offset + 2 * i] = v; buffer[offset + 2 * i + 1] = v; } }
+        if (src == 3) { Sdr.Read(_mono, frames); bool on = TunerOn; for (int i = 0; i < frames; i++) { float v = on ? _mono[i] : 0f; buffer[offset + 2 * i] = v; buffer[offset + 2 * i + 1] = v; } }
         else if (src == 2 && was) Player.Read(buffer, offset, count);
         else Array.Clear(buffer, offset, count);
 

@@ -68,7 +68,7 @@ public sealed class StereoSettings
     public float Bass { get; set; }
     public float Treble { get; set; }
     public float Balance { get; set; }
-    public int Source { get; set; }
+    public int Source { get; set; } = 3;
     public bool TunerOn { get; set; } = true;
     public bool AmpOn { get; set; } = true;
     public bool EqUnit { get; set; } = true;
@@ -295,11 +295,11 @@ public sealed class StereoModel : IDisposable
         try
         {
             // With no settings file the model starts with tuner, amp and EQ unit on, volume 0.45
-            // and the FM band.
+            // and the FM band, heard through the engine's default FM input.
             if (!File.Exists(SettingsPath)) { TunerOn = true; Engine.AmpOn = true; Engine.EqUnitOn = true; Engine.Volume = 0.45f; Engine.TunerOn = true; BandIdx = 0; return; }
             var s = System.Text.Json.JsonSerializer.Deserialize<StereoSettings>(File.ReadAllText(SettingsPath)) ?? new StereoSettings();
             // Model is clamped to 0..2. Source is not checked, and the engine outputs silence for
-            // values other than 0 and 2.
+            // values other than 2 and 3.
             Model = (RtlModel)Math.Clamp(s.Model, 0, 2);
             DeviceIndex = Math.Max(0, s.Device);
             // The index is reset only when sticks were found, so a saved index survives while none

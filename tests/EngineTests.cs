@@ -9,7 +9,7 @@ public class EngineTests
     // Feeds a tone through the tuner source and returns the left and right output.
     static (float[] L, float[] R) Run(StereoEngine e, double f)
     {
-        e.Source = 0; e.TunerOn = true; e.AmpOn = true;
+        e.Source = 3; e.TunerOn = true; e.AmpOn = true;
         e.Sdr.Write(Sine(f, 19200), 19200);
         var buf = new float[2 * 9600];
         e.Read(buf, 0, buf.Length);
