@@ -1,5 +1,5 @@
 /*
- * The program's start: opens the valve radio.
+ * The program's start: opens the valve radio, or the stereo with --stereo.
  */
 using System.Windows;
 
@@ -10,6 +10,7 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        new MainWindow().Show();
+        if (e.Args.Contains("--stereo")) new StereoWindow().Show();
+        else new MainWindow().Show();
     }
 }
