@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 namespace ValveRadioSdr;
 
 // Tipo di chiavetta: l'ordine segue la tendina della barra in alto (V3, V4, Generica).
-public enum RtlModel { V3, V4, Generic, V3Direct }
+public enum RtlModel { V3, V4, Generic, V3Direct = V3 }
 
 // Demodulazione: AM (inviluppo) o FM broadcast (discriminatore).
 public enum Demod { AM, FM, Am = AM, Fm = FM }

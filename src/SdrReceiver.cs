@@ -116,7 +116,7 @@ public sealed class SdrReceiver : IDisposable
                 // la generica R820T non ci arriva.
                 bool hf = f < 24e6;
                 blocked = hf && m == RtlModel.Generic;
-                RtlNative.rtlsdr_set_direct_sampling(dev, hf && (m == RtlModel.V3 || m == RtlModel.V3Direct) ? 2 : 0);
+                RtlNative.rtlsdr_set_direct_sampling(dev, hf && m == RtlModel.V3 ? 2 : 0);
                 RtlNative.rtlsdr_set_freq_correction(dev, ppm);
                 RtlNative.rtlsdr_set_center_freq(dev, (uint)(f + Offset));
                 RtlNative.rtlsdr_set_tuner_gain_mode(dev, g > 0 ? 1 : 0);

@@ -155,6 +155,7 @@ public class StereoTests : IDisposable
         var tape = Wav("a.wav", 700, 1);
         using (var m = new StereoModel())
         {
+            m.SelectDevice(2);   // the V3 stick
             m.SetFreq(999e3); m.StorePreset(0); m.SetGain(20);
             m.Engine.Volume = 0.7f; m.Engine.EqL[3] = 4; m.Engine.Loudness = true;
             m.LoadFiles(new[] { tape }, false);
@@ -162,6 +163,7 @@ public class StereoTests : IDisposable
         using (var n = new StereoModel())
         {
             Assert.Equal(("MW", 999e3, 20.0), (n.Band.Name, n.Freq, n.GainDb));
+            Assert.Equal((2, RtlModel.V3), (n.DeviceIndex, n.Model));
             Assert.True(n.IsPreset(0));
             Assert.Equal((0.7f, 4f, true, 2), (n.Engine.Volume, n.Engine.EqL[3], n.Engine.Loudness, n.Engine.Source));
             Assert.Equal(new[] { tape }, n.Engine.Player.Playlist);
