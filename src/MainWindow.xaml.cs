@@ -320,8 +320,8 @@ public partial class MainWindow : Window
         if (Math.Abs(lit - _litTarget) > 0.001)
         {
             // Warms up by 0.02 per tick, about 2.5 s from dark to full, and cools by 0.075 per
-            // tick.
-            lit += Math.Sign(_litTarget - lit) * (_litTarget > lit ? 0.02 : 0.075);
+            // tick, never past the target.
+            lit += Math.Clamp(_litTarget - lit, -0.075, 0.02);
             Dial.Lit = lit;
         }
 

@@ -367,8 +367,10 @@ public sealed class StereoPanel : FrameworkElement
         if (h == null) return;
         h.Down?.Invoke(p, e);
         _pressed = h;
-        // Capturing keeps Drag receiving moves outside the control until the button is released.
+        // Capturing keeps Drag receiving moves outside the control until the button is released,
+        // and brings the release of a hold-to-repeat button back here wherever it happens.
         if (h.Drag != null && e.ChangedButton == MouseButton.Left) { _active = h; CaptureMouse(); }
+        else if (h.Up != null) CaptureMouse();
         e.Handled = true;
     }
     protected override void OnMouseMove(MouseEventArgs e)
