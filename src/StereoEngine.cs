@@ -144,16 +144,16 @@ public sealed class StereoEngine : ISampleProvider, IDisposable
         if (_mono.Length < frames) _mono = new float[frames];
 
         int src = Source;
-        bool was = AmpOn;
+        bool ampOn = AmpOn;
         // The feed is drained even when the tuner is off, and each mono sample is copied to both
         // channels.
         if (src == 3) { Sdr.Read(_mono, frames); bool on = TunerOn; for (int i = 0; i < frames; i++) { float v = on ? _mono[i] : 0f; buffer[offset + 2 * i] = v; buffer[offset + 2 * i + 1] = v; } }
-        else if (src == 2 && was) Player.Read(buffer, offset, count);
+        else if (src == 2 && ampOn) Player.Read(buffer, offset, count);
         else Array.Clear(buffer, offset, count);
 
         // With the amp off the buffer is silence and every meter falls to 0.8 of its value per
         // buffer.
-        if (!was) { Array.Clear(buffer, offset, count); OutL *= 0.8f; OutR *= 0.8f; RecL *= 0.8f; RecR *= 0.8f; return count; }
+        if (!ampOn) { Array.Clear(buffer, offset, count); OutL *= 0.8f; OutR *= 0.8f; RecL *= 0.8f; RecR *= 0.8f; return count; }
         float vol = Volume;
         // Coefficients are rebuilt on every buffer, so slider changes apply within one buffer.
         UpdateCoeffs(vol);
