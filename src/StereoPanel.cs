@@ -204,12 +204,11 @@ public sealed class StereoPanel : FrameworkElement
                 ev => { if (ev.ChangedButton == MouseButton.Right || Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) _m.StorePreset(k); else _m.RecallPreset(k); });
         }
         // Potenziometri grandi sull'etichetta (sopra il display grande): = DIAL
-        foreach (var (rr, sgn) in new[] { (new Rect(1967, 340, 98, 180), -1), (new Rect(2069, 340, 98, 180), 1) })
+        foreach (var (r, s) in new[] { (new Rect(1967, 340, 98, 180), -1), (new Rect(2069, 340, 98, 180), 1) })
         {
             // A press steps once by 1 and then repeats, speeding up. With ticks at 380 + (n-1)·70
             // ms, ticks 1–10 step 1, ticks 11–25 (from 1080 ms) step 3, and from tick 26 (2130 ms)
             // each tick steps 8.
-            var r = rr; int s = sgn;
             _hot.Add(new Hot
             {
                 R = r,
@@ -230,28 +229,28 @@ public sealed class StereoPanel : FrameworkElement
         // Equalizzatore: accensione dell'unità EQ
         Btn(new Rect(404, 800, 170, 135), _ => e.EqUnitOn = !e.EqUnitOn);
         // Stampa UP/DOWN: EQ switch on/off, record EQ monitor, tape monitor
-        Btn(new Rect(1975, 665, 115, CropY), _ => e.EqSwitchOn = !e.EqSwitchOn);
+        Btn(new Rect(1975, 665, 115, 40), _ => e.EqSwitchOn = !e.EqSwitchOn);
         // Toggles only local LED state, with no effect on the engine here.
-        Btn(new Rect(1975, 758, 115, CropY), _ => _eqRec = !_eqRec);
-        Btn(new Rect(1975, 853, 115, CropY), _ => _tapeMon = !_tapeMon);
+        Btn(new Rect(1975, 758, 115, 40), _ => _eqRec = !_eqRec);
+        Btn(new Rect(1975, 853, 115, 40), _ => _tapeMon = !_tapeMon);
 
         // Slider EQ: click/trascina il tasto, tasto destro = 0 dB
         for (int chi = 0; chi < 2; chi++)
         {
             // Two passes, left and right channel, each with seven bands; the slider hotspot x
-            // positions come from the static EqL and EqR tables that DrawEq also uses.
+            // positions come from the static EqLeftX and EqRightX tables that DrawEq also uses.
             var arr = chi == 0 ? e.EqL : e.EqR;
-            var xs = chi == 0 ? EqL : EqR;
+            var xs = chi == 0 ? EqLeftX : EqRightX;
             for (int bi = 0; bi < 7; bi++)
             {
-                // Per-iteration copies, because the setY and delegate closures outlive the loop.
-                int b = bi; var a = arr;
+                // A per-iteration copy, because the setY and delegate closures outlive the loop.
+                int b = bi;
                 _hot.Add(new Hot
                 {
                     R = new Rect(xs[bi] - 24, 628, 48, 312),
-                    Down = (p, ev) => { if (ev.ChangedButton == MouseButton.Right) a[b] = 0; else setY(p.Y); },
+                    Down = (p, ev) => { if (ev.ChangedButton == MouseButton.Right) arr[b] = 0; else setY(p.Y); },
                     Drag = p => setY(p.Y),
-                    Wheel = d => a[b] = Math.Clamp(a[b] + d, -10f, 10f)
+                    Wheel = d => arr[b] = Math.Clamp(arr[b] + d, -10f, 10f)
                 });
 
                 // Maps a pointer y to gain: y = 782 is 0 dB and each 10.4 px is 1 dB. For example,
@@ -263,7 +262,7 @@ public sealed class StereoPanel : FrameworkElement
                 {
                     double db = (782 - y) / 10.4;
                     if (Math.Abs(db) < .5) db = 0;
-                    a[b] = (float)(Math.Round(Math.Clamp(db, -10, 10) * 2) / 2);   // passo 0,5 dB
+                    arr[b] = (float)(Math.Round(Math.Clamp(db, -10, 10) * 2) / 2);   // passo 0,5 dB
                 }
             }
         }
@@ -300,7 +299,7 @@ public sealed class StereoPanel : FrameworkElement
         });
         // Switches the amplifier to TAPE and starts playback if paused or stopped; while already
         // playing, only the source changes.
-        void DeckOn()
+        void DeckPlay()
         {
             if (!_m.DeckOn) return;
             e.Source = 2;                                      // ingresso TAPE
@@ -312,14 +311,14 @@ public sealed class StereoPanel : FrameworkElement
             if (!_m.DeckOn) return;
             if (pl.State == Mp3Player.PlayState.Playing) pl.Pause(); else if (pl.State == Mp3Player.PlayState.Paused) pl.Play();
         }
-        Btn(new Rect(996, 1521, 125, 75), _ => DeckOn());                                // PLAY
+        Btn(new Rect(996, 1521, 125, 75), _ => DeckPlay());                              // PLAY
         Btn(new Rect(996, 1600, 125, 75), _ => { if (_m.DeckOn) pl.Stop(); });           // STOP
         Btn(new Rect(996, 1752, 62, 58), _ => DeckPause());                              // PAUSE
         // REW and FF pass -8 or +8 to Seek on press, then repeat it; from the seventh repeat tick
         // on, each seek is tripled to ±24.
-        foreach (var (rr, dir) in new[] { (new Rect(996, 1680, 62, 70), -8.0), (new Rect(1062, 1680, 60, 70), 8.0) })
+        foreach (var (r, dr) in new[] { (new Rect(996, 1680, 62, 70), -8.0), (new Rect(1062, 1680, 60, 70), 8.0) })
         {
-            var r = rr; double dr = dir;                       // REW / FF: tieni premuto per scorrere
+            // REW / FF: tieni premuto per scorrere
             _hot.Add(new Hot
             {
                 R = r,
@@ -330,7 +329,7 @@ public sealed class StereoPanel : FrameworkElement
         }
         // The second transport set repeats PLAY and STOP; its << and >> also force the TAPE source
         // before changing track.
-        Btn(new Rect(1424, 1521, 132, 75), _ => DeckOn());                               // NAKAMICHI PLAY  -> esegue playlist
+        Btn(new Rect(1424, 1521, 132, 75), _ => DeckPlay());                             // NAKAMICHI PLAY  -> esegue playlist
         Btn(new Rect(1424, 1601, 132, 70), _ => { if (_m.DeckOn) pl.Stop(); });          // RETURN/STOP
         Btn(new Rect(1424, 1683, 66, 68), _ => { if (_m.DeckOn) { e.Source = 2; pl.Prev(); } });          // <<
         Btn(new Rect(1494, 1683, 62, 68), _ => { if (_m.DeckOn) { e.Source = 2; pl.Next(); } });          // >>
@@ -525,8 +524,7 @@ public sealed class StereoPanel : FrameworkElement
         // Converts to 12-hour time, so hours 0 and 12 both show 12; for example, 13:05 shows
         // "1:05" with PM.
         int h = now.Hour % 12; if (h == 0) h = 12;
-        bool colonOn = true;
-        string t = $"{(h >= 10 ? h.ToString() : h.ToString())}{(colonOn ? ":" : " ")}{now.Minute:00}";
+        string t = $"{h}:{now.Minute:00}";
         Number(dc, t, 1752, 140, 36, 74, 46);
         Txt(dc, now.Hour >= 12 ? "PM" : "AM", 1474, 180, 30, Green, "Segoe UI", true, true);
         Led(dc, 1285, 187, 12, 22, _m.Engine.AmpOn, 255, 60, 50);     // AMP PWR
@@ -535,11 +533,11 @@ public sealed class StereoPanel : FrameworkElement
 
     // ---------- TUNER ----------
 
-    private static readonly double[] EqL = { 785, 860, 934, 1010, 1085, 1158, 1233 };
+    private static readonly double[] EqLeftX = { 785, 860, 934, 1010, 1085, 1158, 1233 };
     /// <summary>
     /// Slider centre x positions, shared by Build's hotspots and DrawEq; the two must stay in step.
     /// </summary>
-    private static readonly double[] EqR = { 1401, 1475, 1550, 1625, 1699, 1771, 1845 };
+    private static readonly double[] EqRightX = { 1401, 1475, 1550, 1625, 1699, 1771, 1845 };
     private static readonly double[] PresetX = { 1402, 1458, 1519, 1576, 1638, 1695 };
 
     /// <summary>
@@ -548,7 +546,7 @@ public sealed class StereoPanel : FrameworkElement
     /// </summary>
     private void DrawTuner(DrawingContext dc)
     {
-        var e = _m.Engine; var band = _m.Band;
+        var band = _m.Band;
         dc.DrawRectangle(Br(8, 12, 8), null, new Rect(822, 360, 232, 60));
         if (_m.TunerOn)
         {
@@ -608,7 +606,7 @@ public sealed class StereoPanel : FrameworkElement
         for (int chi = 0; chi < 2; chi++)
         {
             var arr = chi == 0 ? e.EqL : e.EqR;
-            var xs = chi == 0 ? EqL : EqR;
+            var xs = chi == 0 ? EqLeftX : EqRightX;
             for (int bi = 0; bi < 7; bi++)
             {
                 double x = xs[bi];
